@@ -1,0 +1,10 @@
+namespace SolneNix
+{
+    public interface IOSSpecificActions
+    {
+        void AddApplicationToStartup();
+        void RemoveApplicationFromStartup();
+        bool ApplicationAutoStartupEnabled();
+        bool ApplicationAutoStartupSupported();
+    }
+}

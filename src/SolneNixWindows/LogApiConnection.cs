@@ -1,0 +1,79 @@
+using SolneNix.VerifoneOperationResponses;
+using System;
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace SolneNix
+{
+    public class LogApiConnection
+    {
+        SystemConfig config;
+        private ConcurrentQueue<LogApiRequest > apiRequestQueue = new ConcurrentQueue<LogApiRequest > ();
+        private LogApiRequest currentApiRequest = null;
+
+        private HttpClient client;
+
+        public LogApiConnection(SystemConfig config)
+        {
+            this.config = config;
+            client = new HttpClient();
+        }
+
+        private async Task<ApiRequestResponse> sendRequestAsync(string jsonContent)
+        {
+            ApiRequestResponse responseObj = new ApiRequestResponse();
+
+            var message = new HttpRequestMessage();
+            message.Method = HttpMethod.Post;
+            message.RequestUri = new Uri(config.LogAddress);
+            message.Content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+            try
+            {
+                var task = await client.SendAsync(message, HttpCompletionOption.ResponseContentRead);
+                if (task.StatusCode == System.Net.HttpStatusCode.OK)
+                {
+                    string stringResponseContent = await task.Content.ReadAsStringAsync();
+
+                    responseObj.success = true;
+                    responseObj.jsonContent = stringResponseContent;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.debug("Could not send log entry." + Environment.NewLine + e.Message + Environment.NewLine + e.InnerException?.ToString());
+                responseObj.success = false;
+            }
+            return responseObj;
+        }
+
+
+
+        public void sendLogEntry(string log)
+        {
+            LogApiRequest req = new LogApiRequest();
+            req.loki = log;
+            apiRequestQueue.Enqueue(req);
+            executeNextApiRequest();
+        }
+
+        private void executeNextApiRequest()
+        {
+            if(currentApiRequest == null && apiRequestQueue.Count > 0)
+            {
+                apiRequestQueue.TryDequeue(out currentApiRequest);
+                if (currentApiRequest == null) {
+                    executeNextApiRequest();
+                }
+                string jsonContent = currentApiRequest.toJSON();
+                sendRequestAsync(jsonContent).ContinueWith((arg) => {
+                    currentApiRequest = null;
+                    executeNextApiRequest();
+                });
+            }
+        }
+
+
+    }
+}

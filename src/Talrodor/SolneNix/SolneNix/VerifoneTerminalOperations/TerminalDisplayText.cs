@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+
+namespace SolneNix.VerifoneTerminalOperations
+{
+    class TerminalDisplayText : TerminalSerialCommand
+    {
+        public TerminalDisplayText()
+        {
+        }
+
+
+        public override TerminalCommandResponse getOperationFailedResponse()
+        {
+            TerminalCommandResponse response = new TerminalCommandResponse();
+
+            response.finished = true;
+
+            return response;
+        }
+
+        public override TerminalCommandResponse handleResponseData(byte[] data)
+        {
+            refresh();
+            TerminalCommandResponse response = new TerminalCommandResponse();
+
+            finished(true);
+            response.finished = true;
+
+            return response;
+        }
+
+        public override byte[] toSerial()
+        {
+            start();
+
+            byte[] serial = new byte[48];
+            serial[0] = Utils.stringToByte("Z");
+            serial[1] = Utils.stringToByte("2");
+
+            byte[] line1Bytes = Utils.stringToBytes("Brivavik".PadRight(21, (char)32));
+            byte[] line2Bytes = Utils.stringToBytes("Maksupaate".PadRight(21, (char)32));
+            byte[] notFoundBytes = new byte[4];
+
+            int i = 2;
+            line1Bytes.CopyTo(serial, i);
+            i += line1Bytes.Length;
+            line2Bytes.CopyTo(serial, i);
+            i += line2Bytes.Length;
+            notFoundBytes.CopyTo(serial, i);
+            i += notFoundBytes.Length;
+
+            serial[47] = Bytes.ETX;
+
+            Byte lrc = Utils.calculateLRC(serial);
+            Byte[] b = new Byte[serial.Length + 2];
+            serial.CopyTo(b, 1);
+            b[0] = Bytes.STX;
+            b[b.Length - 1] = lrc;
+
+            return b;
+        }
+
+        override public String ToString()
+        {
+            return "Set terminal text";
+        }
+    }
+}
