@@ -83,6 +83,7 @@ namespace SolneNix
 
 			mnu.MenuItems.Add(mnuValvonta);
 			mnu.MenuItems.Add(mnuHallinta);
+			mnu.MenuItems.Add(mnuConfReload);
 
 			mnu.MenuItems.Add ("-");
 			mnu.MenuItems.Add (mnuStop);

@@ -627,7 +627,7 @@ namespace SolneNix
                         else if (a is JObject)
                         {
                             int cardPaymentId = (int)a["card_payment_id"];
-                            long amount = (long)(((double)a["amount"]) * 100);
+                            long amount = (long)Math.Round(((double)a["amount"]) * 100);
                             string operation = (string)a["operation"];
                             Logger.info("Received a new payment operation. Database ID: " + cardPaymentId + ", amount: " + amount);
 
@@ -710,6 +710,11 @@ namespace SolneNix
         public bool isStarted()
         {
             return started;
+        }
+
+        public System.Threading.Tasks.Task<bool> getTerminalConnectedStatus()
+        {
+            return System.Threading.Tasks.Task.FromResult(!serialIsDisconnected);
         }
 
         public void runAdminCommand(string command)

@@ -3,9 +3,7 @@ using Newtonsoft.Json;
 using System.Linq;
 using System.IO.Ports;
 using SolneNix.VerifoneTerminalOperations;
-using SolneNix.Terminal;
 using Baxi_Easy_Integration_Dotnet;
-using SolneNix.Util;
 
 namespace SolneNix
 {
