@@ -90,7 +90,7 @@ namespace SolneNix
                     term.onTransactionUpdate += TermOnTransactionUpdate;
                     term.onTransactionFinish += TermOnTransactionFinish;
             }
-            else if(config.TerminalApi == Config.TerminalAPIType.CashRegister)
+            else if(config.TerminalApi == Config.TerminalAPIType.Verifone)
             {
                 term = new VerifoneTerminal(api, config, sysConfig, iSMnt);
             }
@@ -224,9 +224,18 @@ namespace SolneNix
 
         private void ClientOnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            System.Windows.Forms.DialogResult result;
-            result = System.Windows.Forms.MessageBox.Show("SolneNix päivitys on ladattu. Paina OK asentaaksesi pävitys.", "SolneNix päivitys odottaa asennusta",
+            installUpdate(updateInstallerFile, true);
+        }
+
+        // Runs the downloaded installer and exits, asking the user first when askFirst is set
+        public static void installUpdate(string updateInstallerFile, bool askFirst)
+        {
+            System.Windows.Forms.DialogResult result = System.Windows.Forms.DialogResult.OK;
+            if (askFirst)
+            {
+                result = System.Windows.Forms.MessageBox.Show("SolneNix päivitys on ladattu. Paina OK asentaaksesi pävitys.", "SolneNix päivitys odottaa asennusta",
                                                               System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            }
             if(result == System.Windows.Forms.DialogResult.OK)
             {
                 Process updateSetupProcess = new Process();
@@ -271,6 +280,7 @@ namespace SolneNix
         public void closeController()
         {
             term.stopTerminal();
+            paymentJobQueryActive = false;
         }
 
 
@@ -416,6 +426,10 @@ namespace SolneNix
                 if (arg.Result.specialResponse == ApiRequestResponse.SpecialResponses.ManualUpgradeRequired)
                 {
                     connectionFailCount = 0;
+                    String url = null;
+                    int required = 0;
+                    int autoDownload = 0;
+                    int autoInstall = 0;
 
                     try
                     {
@@ -423,15 +437,19 @@ namespace SolneNix
 
                         if (parsedJsonContent["url"] != null)
                         {
-                            String url = (String)parsedJsonContent["url"];
+                            url = (String)parsedJsonContent["url"];
                         }
                         if (parsedJsonContent["required"] != null)
                         {
-                            int required = (int)parsedJsonContent["required"];
+                            required = (int)parsedJsonContent["required"];
                         }
                         if (parsedJsonContent["auto_download"] != null)
                         {
-                            int autoDownload = (int)parsedJsonContent["auto_download"];
+                            autoDownload = (int)parsedJsonContent["auto_download"];
+                        }
+                        if (parsedJsonContent["auto_install"] != null)
+                        {
+                            autoInstall = (int)parsedJsonContent["auto_install"];
                         }
                     }
                     catch (Exception exc)
@@ -442,6 +460,10 @@ namespace SolneNix
 
                     Logger.info("Manual controller upgrade required.");
                     closeController();
+                    if (Globals.IS_DESKTOP)
+                    {
+                        MainClass.ShowUpgradeRequiredMessage(url, required, autoDownload, autoInstall);
+                    }
                     return;
 
                 }
@@ -475,7 +497,7 @@ namespace SolneNix
                     else if (parsedJsonContent is JObject)
                     {
                         int jobId = (int)parsedJsonContent["card_payment_id"];
-                        long amount = (long)((double)parsedJsonContent["amount"] * 100);
+                        long amount = (long)Math.Round((double)parsedJsonContent["amount"] * 100);
                         string transactionType = (string)parsedJsonContent["operation"];
 
                         Logger.info("Received a new payment operation. Database ID: " + jobId + ", amount: " + amount);
@@ -484,11 +506,11 @@ namespace SolneNix
 
                         if (transactionType != null && transactionType == Globals.BackendOperationRefund)
                         {
-                            updateArgs.terminal_status = (int)Globals.ServerOperationStates.WAITING_START_REFUND;
+                            updateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
                         }
                         else if (transactionType == null || transactionType == Globals.BackendOperationTransaction)
                         {
-                            updateArgs.terminal_status = (int)Globals.ServerOperationStates.WAITING_TO_START_TRANSACTION;
+                            updateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RequestReceived;
                             updateArgs.payment_creation_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                             updateArgs.terminal_version = Globals.CONTROLLER_VERSION;
                         }
@@ -504,7 +526,7 @@ namespace SolneNix
                             {
                                 if (transactionType != null && transactionType == Globals.BackendOperationRefund)
                                 {
-                                    updateArgs.terminal_status = (int)Globals.ServerOperationStates.WAITING_START_REFUND;
+                                    updateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
 
                                     string transactionId = ((object)parsedJsonContent["transaction_id"]).ToString();
                                     DateTime paymentTimestamp = DateTime.ParseExact((string)parsedJsonContent["payment_timestamp"], "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
@@ -557,7 +579,7 @@ namespace SolneNix
                         int jobTerminalState = (int)parsedJsonContent["terminal_status"];
                         int jobId = (int)parsedJsonContent["database_id"];
 
-                        if (jobState == (int)Globals.ServerOperationStates.CANCELLED_BY_USER
+                        if (jobState == (int)Globals.Status.Aborted
                             && !terminal.isAbortingCurrentTransaction()
                             && terminal.isBusy())
                         {
@@ -588,7 +610,7 @@ namespace SolneNix
 
                 if(Globals.IS_DESKTOP)
                 {
-                    MainClass.setMenuStatus((bool)task.Result ? MainClass.MenuStatus.CompleteStatus : MainClass.MenuStatus.TerminalDisconnected);
+                    MainClass.setMenuStatus((bool)task.Result ? MainClass.MenuStatus.Running : MainClass.MenuStatus.Error);
                 }
 
                 apiRequestQueue.Enqueue(apiUpdateControllerStatus);
