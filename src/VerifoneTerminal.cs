@@ -382,6 +382,7 @@ namespace SolneNix
             if (currentApiRequest == null && apiRequestQueue.Count > 0)
             {
                 currentApiRequest = apiRequestQueue.Dequeue();
+                Logger.debug("Executing API request " + currentApiRequest.GetType()?.ToString(), currentApiRequest);
                 Logger.addHistoryEntry(new ApiCommandHistoryLogEntry(currentOperation != null ? currentOperation.GetType().ToString() : "", currentApiRequest.toJSON(), ApiCommandHistoryLogEntry.DataDirection.ControllerToApi), currentOperation);
 
                 apiConnection.sendRequestDelayed(currentApiRequest, delay).ContinueWith((arg) =>
@@ -404,7 +405,6 @@ namespace SolneNix
                         executeNextApiRequest();
                     }
                 });
-                Logger.debug("Executing API request " + currentApiRequest.GetType()?.ToString(), currentApiRequest);
             }
         }
 
@@ -578,6 +578,7 @@ namespace SolneNix
         public void stopTerminal()
         {
             started = false;
+            port.close();
         }
 
         private void getPaymentJobs(ApiConnection api)

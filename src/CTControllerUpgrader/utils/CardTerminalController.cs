@@ -363,6 +363,7 @@ namespace SolneNix
             {
                 // Take the next request from the api queue
                 currentApiRequest = apiRequestQueue.Dequeue();
+                Logger.debug("Executing API request " + currentApiRequest.GetType().ToString(), currentApiRequest);
 
                 // Execute api request
                 api.sendRequestDelayed(currentApiRequest, delay).ContinueWith(arg =>
@@ -383,7 +384,6 @@ namespace SolneNix
                     // Execute next task immediately
                     executeNextApiRequest(0);
                 });
-                Logger.debug("Executing API request " + currentApiRequest.GetType().ToString(), currentApiRequest);
             }
         }
 

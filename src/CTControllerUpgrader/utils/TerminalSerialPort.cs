@@ -79,12 +79,12 @@ namespace SolneNix
         {
             if (port.IsOpen)
             {
+                running = false;
                 port.Close();
                 if(join)
                 {
                     readThread.Join();
                 }
-                running = false;
             }
         }
 
