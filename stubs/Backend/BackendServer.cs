@@ -161,7 +161,10 @@ namespace SolneNixBackend
                 if (path.EndsWith("receiveLog.php"))
                 {
                     string entry = (string)JObject.Parse(body)["loki"];
-                    LogEntries.Add(entry);
+                    lock (LogEntries)
+                    {
+                        LogEntries.Add(entry);
+                    }
                     Console.WriteLine("LOG " + entry.Trim());
                     return new Response(200, "{}");
                 }
@@ -196,20 +199,15 @@ namespace SolneNixBackend
                 }
                 if (path == "/jobs/cancel" && method == "POST")
                 {
-                    JObject job = findJob(int.Parse(query.Substring(query.IndexOf('=') + 1)));
-                    if (job == null)
-                    {
-                        return new Response(404, "{\"error\": \"no such job\"}");
-                    }
-                    job["card_payment_status"] = 2;
-                    job["cancelled"] = true;
-                    return new Response(200, job.ToString());
+                    JObject job = Cancel(int.Parse(query.Substring(query.IndexOf('=') + 1)));
+                    return job == null ? new Response(404, "{\"error\": \"no such job\"}") : new Response(200, job.ToString());
                 }
                 return new Response(404, "{\"error\": \"not found\"}");
             }
         }
 
         // The operator's side: {"terminal", "amount"} adds a purchase, {"refund_of": id} a refund of a paid purchase
+        // (for the purchase's terminal, unless "terminal" names another)
         public JObject AddJob(JObject request)
         {
             lock (jobs)
@@ -228,13 +226,28 @@ namespace SolneNixBackend
                 if (request["refund_of"] != null)
                 {
                     JObject original = findJob((int)request["refund_of"]);
-                    job["terminal"] = original["terminal"];
+                    job["terminal"] = request["terminal"] ?? original["terminal"];
                     job["amount"] = request["amount"] ?? original["amount"];
                     job["operation"] = "refund";
                     job["transaction_id"] = original["terminal_transaction_id"];
                     job["payment_timestamp"] = paymentTime((string)original["timestamp"]).ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 jobs.Add(job);
+                return job;
+            }
+        }
+
+        // The operator's cancel: the job's card_payment_status becomes 2 and stays so
+        public JObject Cancel(int id)
+        {
+            lock (jobs)
+            {
+                JObject job = findJob(id);
+                if (job != null)
+                {
+                    job["card_payment_status"] = 2;
+                    job["cancelled"] = true;
+                }
                 return job;
             }
         }

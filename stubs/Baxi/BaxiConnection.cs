@@ -65,7 +65,7 @@ namespace Baxi_Easy_Integration_Dotnet
 
     public class BaxiConnection
     {
-        public const int StepPause = 700;
+        public const int StepPause = 1000;
 
         // The terminal's own memory of approved purchases: transaction id -> refunded
         private static readonly Dictionary<string, bool> approved = new Dictionary<string, bool>();
