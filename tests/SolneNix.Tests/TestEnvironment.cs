@@ -76,6 +76,15 @@ namespace SolneNix.Tests
             }
         }
 
+        // Waits for a window the program opened and closes it, as a user would close it from its title bar
+        public static void CloseWindow(string title)
+        {
+            System.Windows.Forms.Form window = null;
+            WaitUntil(() => (window = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray()
+                .FirstOrDefault(f => f.Text == title && f.IsHandleCreated)) != null);
+            window.Invoke(new Action(window.Close));
+        }
+
         public void Dispose()
         {
             Backend.Stop();
