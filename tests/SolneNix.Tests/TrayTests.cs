@@ -81,7 +81,18 @@ namespace SolneNix.Tests
             Thread window = new Thread(() => Application.Run(viewer)) { IsBackground = true };
             window.SetApartmentState(ApartmentState.STA);
             window.Start();
-            Func<string> shown = () => viewer.IsHandleCreated ? (string)viewer.Invoke(new Func<string>(() => viewer.Visible ? viewer.Controls[0].Text : "")) : "";
+            Func<string> shown = () =>
+            {
+                try
+                {
+                    return (string)viewer.Invoke(new Func<string>(() => viewer.Controls[0].Text));
+                }
+                catch (Exception)
+                {
+                    // Not shown yet: Mono's text box answers only once its window is up
+                    return "";
+                }
+            };
 
             TestEnvironment.WaitUntil(() => shown().Contains("before the window " + marker), 10);
             Logger.info("after the window " + marker);
