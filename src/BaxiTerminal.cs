@@ -13,7 +13,6 @@ namespace SolneNix
         private const int CONNECT_RETRY_DELAY = 5000;
 
         private Config config;
-        private SystemConfig sysConfig;
         private BaxiConnection baxi;
 
         private bool started;
@@ -33,7 +32,6 @@ namespace SolneNix
         public BaxiTerminal(Config config, SystemConfig sysConfig)
         {
             this.config = config;
-            this.sysConfig = sysConfig;
 
             ConnectionSettings settings = new ConnectionSettings();
             if (config.BaxiConnectionType == Config.BaxiConnectionTypes.Serial)
