@@ -69,6 +69,7 @@ namespace SolneNix
 
         private void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null || e.Cancelled)
             {
                 Logger.error("Could not download the update." + Environment.NewLine + e.Error?.Message);

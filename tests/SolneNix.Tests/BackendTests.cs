@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SolneNixBackend;
 using Xunit;
 
@@ -27,6 +28,7 @@ namespace SolneNix.Tests
             env.Options.NewestVersion = 0;
             env.Options.MinVersion = 0;
             env.Options.AutoDownload = 0;
+            env.Options.InstallerFile = null;
         }
 
         private bool installerDownloaded(int version)
@@ -46,10 +48,35 @@ namespace SolneNix.Tests
         public void UpdateCheckAtStartDownloadsANewerVersion()
         {
             env.Options.NewestVersion = Globals.CONTROLLER_VERSION_CODE + 1;
+            env.Options.AutoDownload = 1;
             env.WriteSettings("UPDATE");
             controller = new CardTerminalController();
             TestEnvironment.WaitUntil(() => installerDownloaded(Globals.CONTROLLER_VERSION_CODE + 1));
             TestEnvironment.CloseWindow("SolneNix päivitys odottaa asennusta");
+        }
+
+        [Fact]
+        public void UpdateCheckDownloadsOnlyWhenAskedFromItsOwnHostAndOffersNoFailedDownload()
+        {
+            env.Options.NewestVersion = Globals.CONTROLLER_VERSION_CODE + 1;
+            env.WriteSettings("UPDATE-NOT-ASKED");
+            controller = new CardTerminalController();
+            TestEnvironment.WaitUntil(() => env.Logged("UPDATE-NOT-ASKED", "Manual controller upgrade required."));
+
+            // The stand-in names its installer on 127.0.0.1: another host than the update check's localhost
+            env.Options.AutoDownload = 1;
+            env.WriteSettings("UPDATE-OTHER-HOST", "", ", \"UpdateCheckURL\": \"" + env.Url("/check_update.php").Replace("127.0.0.1", "localhost") + "\"");
+            controller = new CardTerminalController();
+            TestEnvironment.WaitUntil(() => env.Logged("UPDATE-OTHER-HOST", "Manual controller upgrade required."));
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(installer));
+
+            env.Options.InstallerFile = Path.Combine(Path.GetTempPath(), "no-such-installer");
+            env.WriteSettings("UPDATE-FAILED");
+            controller = new CardTerminalController();
+            TestEnvironment.WaitUntil(() => env.Logged("UPDATE-FAILED", "Could not download the update."));
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray(), f => f.Text == "SolneNix päivitys odottaa asennusta");
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace SolneNix
         private ApiConnection api;
         private bool paymentJobQueryActive;
         private string updateInstallerFile;
+        private int updateAutoInstall;
         private bool exit;
 
         private ICardTerminal term;
@@ -203,13 +204,22 @@ namespace SolneNix
 
 
                     Logger.info("Manual controller upgrade required.");
-                    closeController();
+                    if (required == 1)
+                    {
+                        closeController();
+                    }
+
+                    if (autoDownload != 1 || !isUpdateSource(url))
+                    {
+                        return;
+                    }
 
                     if (File.Exists(updateInstallerFile))
                     {
                         File.Delete(updateInstallerFile);
                     }
                     updateInstallerFile = Globals.GetConfigBaseDir() + Path.DirectorySeparatorChar + "SolneNixUpd.exe";
+                    updateAutoInstall = autoInstall;
                     WebClient client = new WebClient();
                     client.DownloadFileCompleted += new AsyncCompletedEventHandler(ClientOnDownloadFileCompleted);
                     client.DownloadFileAsync(new Uri(url), updateInstallerFile);
@@ -224,7 +234,20 @@ namespace SolneNix
 
         private void ClientOnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            installUpdate(updateInstallerFile, true);
+            ((WebClient)sender).Dispose();
+            if (e.Error != null || e.Cancelled)
+            {
+                Logger.error("Could not download the update." + Environment.NewLine + e.Error?.Message);
+                return;
+            }
+            installUpdate(updateInstallerFile, updateAutoInstall != 1);
+        }
+
+        // An installer is downloaded only from the host that answers the update check
+        private bool isUpdateSource(string url)
+        {
+            Uri uri;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) && uri.Host == new Uri(sysConfig.UpdateCheckURL).Host;
         }
 
         // Runs the downloaded installer and exits, asking the user first when askFirst is set
@@ -462,7 +485,7 @@ namespace SolneNix
                     closeController();
                     if (Globals.IS_DESKTOP)
                     {
-                        MainClass.ShowUpgradeRequiredMessage(url, required, autoDownload, autoInstall);
+                        MainClass.ShowUpgradeRequiredMessage(url, required, isUpdateSource(url) ? autoDownload : 0, autoInstall);
                     }
                     return;
 
