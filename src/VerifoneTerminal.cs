@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -30,7 +31,8 @@ namespace SolneNix
 
         private const int COMMAND_RETRY_COUNT = 3;
 
-        private Queue<ApiRequest> apiRequestQueue = new Queue<ApiRequest>();
+        private ConcurrentQueue<ApiRequest> apiRequestQueue = new ConcurrentQueue<ApiRequest>();
+        private readonly object apiRequestLock = new object();
         private ApiRequest currentApiRequest;
 
         private ApiConnection apiConnection;
@@ -379,32 +381,38 @@ namespace SolneNix
 
         private void executeNextApiRequest(int delay = 0)
         {
-            if (currentApiRequest == null && apiRequestQueue.Count > 0)
+            lock (apiRequestLock)
             {
-                currentApiRequest = apiRequestQueue.Dequeue();
-                Logger.debug("Executing API request " + currentApiRequest.GetType()?.ToString(), currentApiRequest);
-                Logger.addHistoryEntry(new ApiCommandHistoryLogEntry(currentOperation != null ? currentOperation.GetType().ToString() : "", currentApiRequest.toJSON(), ApiCommandHistoryLogEntry.DataDirection.ControllerToApi), currentOperation);
-
-                apiConnection.sendRequestDelayed(currentApiRequest, delay).ContinueWith((arg) =>
+                if (currentApiRequest == null && apiRequestQueue.Count > 0)
                 {
-                    if (!currentApiRequest.dontLog)
-                    {
-                        Logger.addHistoryEntry(new ApiCommandHistoryLogEntry(currentOperation != null ? currentOperation.GetType().ToString() : "",
-                        arg.Result.jsonContent, ApiCommandHistoryLogEntry.DataDirection.ApiToController), currentOperation);
-                    }
+                    apiRequestQueue.TryDequeue(out currentApiRequest);
+                    Logger.debug("Executing API request " + currentApiRequest.GetType()?.ToString(), currentApiRequest);
+                    Logger.addHistoryEntry(new ApiCommandHistoryLogEntry(currentOperation != null ? currentOperation.GetType().ToString() : "", currentApiRequest.toJSON(), ApiCommandHistoryLogEntry.DataDirection.ControllerToApi), currentOperation);
 
-                    if (!arg.Result.success && currentApiRequest.isCritical)
+                    apiConnection.sendRequestDelayed(currentApiRequest, delay).ContinueWith((arg) =>
                     {
-                        apiRequestQueue.Enqueue(currentApiRequest);
-                        currentApiRequest = null;
-                        executeNextApiRequest(3000);
-                    }
-                    else
-                    {
-                        currentApiRequest = null;
-                        executeNextApiRequest();
-                    }
-                });
+                        lock (apiRequestLock)
+                        {
+                            if (!currentApiRequest.dontLog)
+                            {
+                                Logger.addHistoryEntry(new ApiCommandHistoryLogEntry(currentOperation != null ? currentOperation.GetType().ToString() : "",
+                                arg.Result.jsonContent, ApiCommandHistoryLogEntry.DataDirection.ApiToController), currentOperation);
+                            }
+
+                            if (!arg.Result.success && currentApiRequest.isCritical)
+                            {
+                                apiRequestQueue.Enqueue(currentApiRequest);
+                                currentApiRequest = null;
+                                executeNextApiRequest(3000);
+                            }
+                            else
+                            {
+                                currentApiRequest = null;
+                                executeNextApiRequest();
+                            }
+                        }
+                    });
+                }
             }
         }
 

@@ -12,6 +12,7 @@ namespace SolneNix
         SystemConfig config;
         private ConcurrentQueue<LogApiRequest > apiRequestQueue = new ConcurrentQueue<LogApiRequest > ();
         private LogApiRequest currentApiRequest = null;
+        private readonly object apiRequestLock = new object();
 
         private HttpClient client;
 
@@ -60,17 +61,24 @@ namespace SolneNix
 
         private void executeNextApiRequest()
         {
-            if(currentApiRequest == null && apiRequestQueue.Count > 0)
+            lock (apiRequestLock)
             {
-                apiRequestQueue.TryDequeue(out currentApiRequest);
-                if (currentApiRequest == null) {
-                    executeNextApiRequest();
+                if(currentApiRequest == null && apiRequestQueue.Count > 0)
+                {
+                    apiRequestQueue.TryDequeue(out currentApiRequest);
+                    if (currentApiRequest == null) {
+                        executeNextApiRequest();
+                        return;
+                    }
+                    string jsonContent = currentApiRequest.toJSON();
+                    sendRequestAsync(jsonContent).ContinueWith((arg) => {
+                        lock (apiRequestLock)
+                        {
+                            currentApiRequest = null;
+                        }
+                        executeNextApiRequest();
+                    });
                 }
-                string jsonContent = currentApiRequest.toJSON();
-                sendRequestAsync(jsonContent).ContinueWith((arg) => {
-                    currentApiRequest = null;
-                    executeNextApiRequest();
-                });
             }
         }
 

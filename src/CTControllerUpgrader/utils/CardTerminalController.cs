@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using SolneNix.StatusMonitor;
 using Newtonsoft.Json;
@@ -35,7 +36,8 @@ namespace SolneNix
         private int currentTransactionDatabaseId = -1;
 
         private ApiRequest currentApiRequest;
-        private Queue<ApiRequest> apiRequestQueue = new Queue<ApiRequest>();
+        private ConcurrentQueue<ApiRequest> apiRequestQueue = new ConcurrentQueue<ApiRequest>();
+        private readonly object apiRequestLock = new object();
 
         private DateTime? lastGetJobsRequestTime = null;
         private int MIN_DELAY_BETWEEN_NEW_TRANSCTION_REQUESTS = 2000;
@@ -382,31 +384,37 @@ namespace SolneNix
 
         private void executeNextApiRequest(int delay = 0)
         {
-            if(currentApiRequest == null && apiRequestQueue.Count > 0)
+            lock (apiRequestLock)
             {
-                // Take the next request from the api queue
-                currentApiRequest = apiRequestQueue.Dequeue();
-                Logger.debug("Executing API request " + currentApiRequest.GetType().ToString(), currentApiRequest);
-
-                // Execute api request
-                api.sendRequestDelayed(currentApiRequest, delay).ContinueWith(arg =>
+                if(currentApiRequest == null && apiRequestQueue.Count > 0)
                 {
-                    if (!arg.Result.success && currentApiRequest.isCritical)
+                    // Take the next request from the api queue
+                    apiRequestQueue.TryDequeue(out currentApiRequest);
+                    Logger.debug("Executing API request " + currentApiRequest.GetType().ToString(), currentApiRequest);
+
+                    // Execute api request
+                    api.sendRequestDelayed(currentApiRequest, delay).ContinueWith(arg =>
                     {
-                        // Re-queue request
-                        apiRequestQueue.Enqueue(currentApiRequest);
-                        currentApiRequest = null;
-                        
-                        // Execute next task after 3 seconds (3000 ms)
-                        executeNextApiRequest(3000);
-                        return;
-                    }
+                        lock (apiRequestLock)
+                        {
+                            if (!arg.Result.success && currentApiRequest.isCritical)
+                            {
+                                // Re-queue request
+                                apiRequestQueue.Enqueue(currentApiRequest);
+                                currentApiRequest = null;
 
-                    currentApiRequest = null;
+                                // Execute next task after 3 seconds (3000 ms)
+                                executeNextApiRequest(3000);
+                                return;
+                            }
 
-                    // Execute next task immediately
-                    executeNextApiRequest(0);
-                });
+                            currentApiRequest = null;
+                        }
+
+                        // Execute next task immediately
+                        executeNextApiRequest(0);
+                    });
+                }
             }
         }
 
