@@ -157,7 +157,7 @@ namespace SolneNix
                         port.write(cmdResponse.replyData);
                     }
                     currentOperationAbortRequest = null;
-                    if (cmdResponse.finished)
+                    if (cmdResponse.finished && currentOperation != null)
                     {
                         currentOperationFinished(false);
                     }

@@ -76,6 +76,10 @@ namespace SolneNix.Tests
                 Assert.Equal(request, readFrame(terminalEnd));
                 terminalEnd.Write(new[] { Bytes.ACK }, 0, 1);
 
+                // A stray byte before an ACK is no frame either
+                terminalEnd.Write(new[] { (byte)'x', Bytes.ACK }, 0, 2);
+                Assert.Equal(Bytes.NAK, terminalEnd.ReadByte());
+
                 byte[] phaseA = frame(phase('A', "0000", "12345"));
                 byte[] corrupted = frame(phase('A', "0000", "12345"), wrongLrc: true);
                 terminalEnd.Write(corrupted, 0, corrupted.Length);
@@ -90,6 +94,7 @@ namespace SolneNix.Tests
         public void PhaseAndResultCodesDecideTheBackendStatus()
         {
             TerminalNewTransaction purchase = new TerminalNewTransaction(1999, "", DateTime.Now, 7);
+            purchase.timeout = 120000; // a response timeout, and no start timeout
             Assert.Equal(Codes.WaitingForTransactionId, purchase.handleResponseData(new[] { Bytes.ACK }).transactionState);
 
             TerminalCommandResponse response = purchase.handleResponseData(frame(phase('A', "0000", "12345")));
@@ -110,6 +115,12 @@ namespace SolneNix.Tests
 
             Assert.Equal(Codes.AuthorisationDeclined, Globals.GetResultForResultCode("9123").BackendStatus);
             Assert.Equal(Codes.ErrorUnknownTerminalAborted, Globals.GetResultForResultCode("7777").BackendStatus);
+        }
+
+        [Fact]
+        public void AbortWaitsForAWholeReplyFrame()
+        {
+            Assert.Null(new TerminalAbort().handleResponseData(new[] { (byte)'x', Bytes.ACK }));
         }
 
         [Fact]

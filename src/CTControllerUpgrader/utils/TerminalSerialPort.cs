@@ -234,7 +234,7 @@ namespace SolneNix
             {
                 // Buffer is too short so we'll just re-try
                 // Can not verify any checksum
-                return true;
+                return false;
             }
 
             // The checksum is everything between starting after STX and the ETX character

@@ -31,6 +31,12 @@ namespace SolneNix.VerifoneTerminalOperations
                 }
             }
 
+            if (data.Length < 3)
+            {
+                // Not a whole frame: wait for the reply
+                return null;
+            }
+
             byte[] payload = new byte[data.Length - 3];
             // 1 first byte is STX, last 3 bytes are ETX, <LRC>
 

@@ -82,7 +82,8 @@ namespace SolneNix.VerifoneTerminalOperations
             // If we don't have a transaction specific timeout override set
             // (as in transactions which can go on for a while between response messages),
             // we don't re-start the timeout
-            if (timeout > 0)
+            // Nor once it has fired or when it never started
+            if (timeout > 0 && this.timeoutTimer != null)
             {
                 this.timeoutTimer.Interval = timeout;
                 this.timeoutTimer.Start();
