@@ -53,7 +53,7 @@ namespace SolneNix
 
             if (lines.Count > 0)
             {
-                logWriter.Write(String.Join(Environment.NewLine, lines));
+                logWriter.WriteLine(String.Join(Environment.NewLine, lines));
                 logText.SelectionStart = logText.TextLength;
                 logText.ScrollToCaret();
             }

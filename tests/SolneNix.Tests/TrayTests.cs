@@ -98,6 +98,10 @@ namespace SolneNix.Tests
             Logger.info("after the window " + marker);
             TestEnvironment.WaitUntil(() => shown().Contains("after the window " + marker), 10);
             viewer.Invoke(new Action(viewer.Close));
+
+            RichTextBox box = new RichTextBox();
+            new GUIConsoleWriter(box).WriteLine("one line " + marker);
+            Assert.Equal("one line " + marker + Environment.NewLine, box.Text);
         }
     }
 }

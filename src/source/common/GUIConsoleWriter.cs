@@ -15,12 +15,12 @@ namespace SolneNix
 
 		public override void Write(Char value)
 		{
-			textbox.Text = textbox.Text + value.ToString () + Environment.NewLine;
+			textbox.Text = textbox.Text + value.ToString ();
 		}
 
 		public override void Write(String value)
 		{
-			textbox.Text = textbox.Text + value + Environment.NewLine;
+			textbox.Text = textbox.Text + value;
 		}
 
 		public override System.Text.Encoding Encoding
