@@ -212,6 +212,11 @@ namespace SolneNix
 
         private void sendUpdate(Globals.TransactionBackendStatusCodes terminalStatus)
         {
+            // Texts shown or printed outside an operation belong to no payment job
+            if (!busy)
+            {
+                return;
+            }
             currentStatus.TerminalStatus = terminalStatus;
             onTransactionUpdate?.Invoke(this, currentStatus);
         }
