@@ -446,7 +446,7 @@ namespace SolneNix
                             int status = (int)a["card_payment_status"];
                             int terminalStatus = (int)a["terminal_status"];
                             int paymentId = (int)a["database_id"];
-                            if (status == 2 && status != ((TerminalNewTransaction)currentOperation).BackendStatus && currentOperation.paymentDatabaseId == paymentId)
+                            if (status == (int)Globals.Status.Aborted && status != ((TerminalNewTransaction)currentOperation).BackendStatus && currentOperation.paymentDatabaseId == paymentId)
                             {
                                 Logger.info("API requested about on current operation");
                                 ((TerminalNewTransaction)currentOperation).BackendStatus = status;
@@ -644,11 +644,11 @@ namespace SolneNix
                             
                             if (operation != null && operation == Globals.BackendOperationRefund)
                             {
-                                jobUpdateArgs.terminal_status = 103;
+                                jobUpdateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
                             }
                             else if (operation == null || operation == Globals.BackendOperationTransaction)
                             {
-                                jobUpdateArgs.terminal_status = 101;
+                                jobUpdateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RequestReceived;
                                 jobUpdateArgs.payment_creation_time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                 jobUpdateArgs.terminal_version = Globals.CONTROLLER_VERSION;
                             }
@@ -660,7 +660,7 @@ namespace SolneNix
                                 {
                                     if (operation != null && operation == Globals.BackendOperationRefund)
                                     {
-                                        jobUpdateArgs.terminal_status = 103;
+                                        jobUpdateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
 
                                         string originalTerminalTransactionId = a["transaction_id"].ToString();
                                         DateTime origPaymentTimestamp = DateTime.ParseExact((string)a["payment_timestamp"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -694,7 +694,7 @@ namespace SolneNix
 
         public void abortCurrentTransaction()
         {
-            ((TerminalNewTransaction)currentOperation).BackendStatus = 2;
+            ((TerminalNewTransaction)currentOperation).BackendStatus = (int)Globals.Status.Aborted;
             currentOperationAbortRequest = new TerminalAbort();
             executeCommand(currentOperationAbortRequest);
         }
