@@ -75,6 +75,9 @@ namespace SolneNix.Tests
         [Fact]
         public void LogViewerShowsTheBufferedLinesAndNewOnes()
         {
+            // Mono's text box takes seconds for each write to a long text: start from the lines of this test only
+            LogBufferEntry earlier;
+            while (LogViewer.LogEntryBuffer.TryDequeue(out earlier)) { }
             string marker = Guid.NewGuid().ToString("N");
             Logger.info("before the window " + marker);
             LogViewer viewer = new LogViewer();
@@ -94,9 +97,9 @@ namespace SolneNix.Tests
                 }
             };
 
-            TestEnvironment.WaitUntil(() => shown().Contains("before the window " + marker), 10);
+            TestEnvironment.WaitUntil(() => shown().Contains("before the window " + marker), 30);
             Logger.info("after the window " + marker);
-            TestEnvironment.WaitUntil(() => shown().Contains("after the window " + marker), 10);
+            TestEnvironment.WaitUntil(() => shown().Contains("after the window " + marker), 30);
             viewer.Invoke(new Action(viewer.Close));
 
             RichTextBox box = new RichTextBox();
