@@ -140,10 +140,10 @@ namespace SolneNix
 
                     if (numOfBytesToRead > 0)
                     {
-                        byte[] buffer1 = new byte[1];
+                        byte[] readByte = new byte[1];
 
-                        port.Read(buffer1, 0, 1);
-                        buffer.AddRange(buffer1);
+                        port.Read(readByte, 0, 1);
+                        buffer.AddRange(readByte);
 
                     }
                     else

@@ -124,9 +124,9 @@ namespace SolneNix
                         {
                             if (currentOperation.getOperationFailedResponse().updateBackend)
                             {
-                                ApiUpdatePaymentJobArgs args2 = ApiUpdatePaymentJobArgs.FromTerminalCommandResponse(TerminalId, currentOperation.paymentDatabaseId, currentOperation.getOperationFailedResponse());
+                                ApiUpdatePaymentJobArgs updateArgs = ApiUpdatePaymentJobArgs.FromTerminalCommandResponse(TerminalId, currentOperation.paymentDatabaseId, currentOperation.getOperationFailedResponse());
 
-                                ApiUpdatePaymentJob apiRequest = new ApiUpdatePaymentJob(config.Key, args2);
+                                ApiUpdatePaymentJob apiRequest = new ApiUpdatePaymentJob(config.Key, updateArgs);
                                 apiRequestQueue.Enqueue(apiRequest);
                                 executeNextApiRequest();
                             }
@@ -442,10 +442,10 @@ namespace SolneNix
                     {
                         if (arg.Result.success)
                         {
-                            JToken a = JToken.Parse(arg.Result.jsonContent);
-                            int status = (int)a["card_payment_status"];
-                            int terminalStatus = (int)a["terminal_status"];
-                            int paymentId = (int)a["database_id"];
+                            JToken parsedJsonContent = JToken.Parse(arg.Result.jsonContent);
+                            int status = (int)parsedJsonContent["card_payment_status"];
+                            int terminalStatus = (int)parsedJsonContent["terminal_status"];
+                            int paymentId = (int)parsedJsonContent["database_id"];
                             if (status == (int)Globals.Status.Aborted && status != ((TerminalNewTransaction)currentOperation).BackendStatus && currentOperation.paymentDatabaseId == paymentId)
                             {
                                 Logger.info("API requested about on current operation");
@@ -599,11 +599,11 @@ namespace SolneNix
 
             if (lastGetJobsRequestTime != null)
             {
-                double delay2 = (DateTime.Now - lastGetJobsRequestTime)?.TotalSeconds ?? 0;
+                double secondsSinceLastRequest = (DateTime.Now - lastGetJobsRequestTime)?.TotalSeconds ?? 0;
 
-                if ((int)(delay2) < MIN_DELAY_BETWEEN_NEW_TRANSCTION_REQUESTS)
+                if ((int)secondsSinceLastRequest < MIN_DELAY_BETWEEN_NEW_TRANSCTION_REQUESTS)
                 {
-                    delay = MIN_DELAY_BETWEEN_NEW_TRANSCTION_REQUESTS - (int)delay2;
+                    delay = MIN_DELAY_BETWEEN_NEW_TRANSCTION_REQUESTS - (int)secondsSinceLastRequest;
                 }
             }
 
@@ -622,9 +622,9 @@ namespace SolneNix
                 {
                     if (arg.Result.success)
                     {
-                        JToken a = JToken.Parse(arg.Result.jsonContent);
+                        JToken parsedJsonContent = JToken.Parse(arg.Result.jsonContent);
 
-                        if (a is JArray)
+                        if (parsedJsonContent is JArray)
                         {
                             if (statusUpdateCounter == 0)
                             {
@@ -633,11 +633,11 @@ namespace SolneNix
                             statusUpdateCounter++;
                             statusUpdateCounter = statusUpdateCounter >= 10 ? 0 : statusUpdateCounter;
                         } 
-                        else if (a is JObject)
+                        else if (parsedJsonContent is JObject)
                         {
-                            int cardPaymentId = (int)a["card_payment_id"];
-                            long amount = (long)Math.Round(((double)a["amount"]) * 100);
-                            string operation = (string)a["operation"];
+                            int cardPaymentId = (int)parsedJsonContent["card_payment_id"];
+                            long amount = (long)Math.Round((double)parsedJsonContent["amount"] * 100);
+                            string operation = (string)parsedJsonContent["operation"];
                             Logger.info("Received a new payment operation. Database ID: " + cardPaymentId + ", amount: " + amount);
 
                             ApiUpdatePaymentJobArgs jobUpdateArgs = new ApiUpdatePaymentJobArgs(TerminalId, cardPaymentId);
@@ -662,8 +662,8 @@ namespace SolneNix
                                     {
                                         jobUpdateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
 
-                                        string originalTerminalTransactionId = a["transaction_id"].ToString();
-                                        DateTime origPaymentTimestamp = DateTime.ParseExact((string)a["payment_timestamp"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                        string originalTerminalTransactionId = parsedJsonContent["transaction_id"].ToString();
+                                        DateTime origPaymentTimestamp = DateTime.ParseExact((string)parsedJsonContent["payment_timestamp"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                                         startRefund(amount, cardPaymentId, originalTerminalTransactionId, origPaymentTimestamp, false);
                                     }
                                     else if (operation == null || operation == Globals.BackendOperationTransaction)
@@ -673,7 +673,7 @@ namespace SolneNix
                                 }
                                 catch (Exception e)
                                 {
-                                    Logger.error("Failed to process received transaction." + Environment.NewLine + a + Environment.NewLine + e.ToString());
+                                    Logger.error("Failed to process received transaction." + Environment.NewLine + parsedJsonContent + Environment.NewLine + e.ToString());
                                 }
                             }
                             else

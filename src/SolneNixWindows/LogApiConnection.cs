@@ -32,10 +32,10 @@ namespace SolneNix
             message.Content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
             try
             {
-                var task = await client.SendAsync(message, HttpCompletionOption.ResponseContentRead);
-                if (task.StatusCode == System.Net.HttpStatusCode.OK)
+                var response = await client.SendAsync(message, HttpCompletionOption.ResponseContentRead);
+                if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    string stringResponseContent = await task.Content.ReadAsStringAsync();
+                    string stringResponseContent = await response.Content.ReadAsStringAsync();
 
                     responseObj.success = true;
                     responseObj.jsonContent = stringResponseContent;

@@ -75,12 +75,12 @@ namespace SolneNix.VerifoneTerminalOperations
 
             Byte lrc = Utils.calculateLRC(payload);
 
-            Byte[] b = new Byte[payload.Length + 2];
-            payload.CopyTo(b, 1);
-            b[0] = Bytes.STX;
-            b[b.Length - 1] = lrc;
+            Byte[] frame = new Byte[payload.Length + 2];
+            payload.CopyTo(frame, 1);
+            frame[0] = Bytes.STX;
+            frame[frame.Length - 1] = lrc;
 
-            return b;
+            return frame;
         }
 
         override public String ToString()

@@ -38,27 +38,27 @@ namespace SolneNix.VerifoneTerminalOperations
             serial[0] = Utils.stringToByte("Z");
             serial[1] = Utils.stringToByte("2");
 
-            byte[] line1Bytes = Utils.stringToBytes("Brivavik".PadRight(21, (char)32));
-            byte[] line2Bytes = Utils.stringToBytes("Maksupaate".PadRight(21, (char)32));
-            byte[] notFoundBytes = new byte[4];
+            byte[] line1Bytes = Utils.stringToBytes("Brivavik".PadRight(21, ' '));
+            byte[] line2Bytes = Utils.stringToBytes("Maksupaate".PadRight(21, ' '));
+            byte[] fillerBytes = new byte[4];
 
             int i = 2;
             line1Bytes.CopyTo(serial, i);
             i += line1Bytes.Length;
             line2Bytes.CopyTo(serial, i);
             i += line2Bytes.Length;
-            notFoundBytes.CopyTo(serial, i);
-            i += notFoundBytes.Length;
+            fillerBytes.CopyTo(serial, i);
+            i += fillerBytes.Length;
 
             serial[47] = Bytes.ETX;
 
             Byte lrc = Utils.calculateLRC(serial);
-            Byte[] b = new Byte[serial.Length + 2];
-            serial.CopyTo(b, 1);
-            b[0] = Bytes.STX;
-            b[b.Length - 1] = lrc;
+            Byte[] frame = new Byte[serial.Length + 2];
+            serial.CopyTo(frame, 1);
+            frame[0] = Bytes.STX;
+            frame[frame.Length - 1] = lrc;
 
-            return b;
+            return frame;
         }
 
         override public String ToString()

@@ -71,21 +71,21 @@ namespace SolneNix.VerifoneTerminalOperations
                 // Status update
                 if (resultCode == "2")
                 {
-                    VerifoneOperationResponses.TransactionPhase r = VerifoneOperationResponses.TransactionPhase.fromSerial(payload);
+                    VerifoneOperationResponses.TransactionPhase transactionPhase = VerifoneOperationResponses.TransactionPhase.fromSerial(payload);
 
-                    Logger.info(r.ToString());
+                    Logger.info(transactionPhase.ToString());
                     // Save transaction ID if we're beginning a
                     // new operation
-                    response.transactionPhase = r;
+                    response.transactionPhase = transactionPhase;
 
-                    if (r.Phase == "A")
+                    if (transactionPhase.Phase == "A")
                     {
-                        transactionId = r.ExtraInfo.Trim();
+                        transactionId = transactionPhase.ExtraInfo.Trim();
                         Logger.info("Transaction ID for the current operation received from the card terminal: " + transactionId);
                     }
 
-                    TransactionBackendStatusCodes phaseStatus = GetPhaseForPhaseCode(r.Phase).BackendStatus;
-                    TransactionBackendStatusCodes resultStatus = GetResultForResultCode(r.ResultCode).BackendStatus;
+                    TransactionBackendStatusCodes phaseStatus = GetPhaseForPhaseCode(transactionPhase.Phase).BackendStatus;
+                    TransactionBackendStatusCodes resultStatus = GetResultForResultCode(transactionPhase.ResultCode).BackendStatus;
 
                     if (phaseStatus != TransactionBackendStatusCodes.NoChange)
                     {
@@ -99,18 +99,18 @@ namespace SolneNix.VerifoneTerminalOperations
 
                     // If response is of error type it means the operation has failed
                     // and doesn't expect any further comms
-                    if (GetResultForResultCode(r.ResultCode).Type == ResultCodeTypes.Error)
+                    if (GetResultForResultCode(transactionPhase.ResultCode).Type == ResultCodeTypes.Error)
                     {
-                        response.transactionState = GetResultForResultCode(r.ResultCode).BackendStatus;
+                        response.transactionState = GetResultForResultCode(transactionPhase.ResultCode).BackendStatus;
                         response.state = Status.Aborted;
                         response.finished = true;
                     }
                     // If the response is abort type, request should be aborted
-                    else if (GetResultForResultCode(r.ResultCode).Type == ResultCodeTypes.Abort)
+                    else if (GetResultForResultCode(transactionPhase.ResultCode).Type == ResultCodeTypes.Abort)
                     {
                         response.sendAbort = true;
 
-                        if (GetResultForResultCode(r.ResultCode).FinishesOnAbort)
+                        if (GetResultForResultCode(transactionPhase.ResultCode).FinishesOnAbort)
                         {
                             response.transactionState = TransactionBackendStatusCodes.ErrorInterruptedStopKeyPressed;
                             response.state = Status.Aborted;
@@ -122,13 +122,13 @@ namespace SolneNix.VerifoneTerminalOperations
                 // Transaction completion (finished)
                 else if (resultCode == "4")
                 {
-                    VerifoneOperationResponses.TransactionCompletion r = VerifoneOperationResponses.TransactionCompletion.fromSerial(payload);
-                    VerifoneOperationResponseHistory.Add(r);
-                    Logger.info(r.ToString());
+                    VerifoneOperationResponses.TransactionCompletion transactionCompletion = VerifoneOperationResponses.TransactionCompletion.fromSerial(payload);
+                    VerifoneOperationResponseHistory.Add(transactionCompletion);
+                    Logger.info(transactionCompletion.ToString());
                     response.transactionState = TransactionBackendStatusCodes.ReceiptRead;
                     response.state = Status.Paid;
                     response.finished = true;
-                    response.transactionCompletion = r;
+                    response.transactionCompletion = transactionCompletion;
                 }
                 response.updateBackend = true;
                 response.replyData = new byte[] { Bytes.ACK };
@@ -153,7 +153,7 @@ namespace SolneNix.VerifoneTerminalOperations
             byte[] amountCashbackBytes = Utils.stringToBytes(amountCashback.ToString().PadLeft(7, '0'));
             byte[] transactionIdBytes = Utils.stringToBytes(transactionId.PadLeft(5, '0'));
             byte[] timestampBytes = Utils.stringToBytes(timestamp);
-            byte[] notFoundBytes = new byte[5];
+            byte[] fillerBytes = new byte[5];
 
             byte[] serial = new byte[commandLength + 1];
             int i = 0;
@@ -178,18 +178,18 @@ namespace SolneNix.VerifoneTerminalOperations
             i += authorizationCode.Length;
             timestampBytes.CopyTo(serial, i);
             i += timestampBytes.Length;
-            notFoundBytes.CopyTo(serial, i);
-            i += notFoundBytes.Length;
+            fillerBytes.CopyTo(serial, i);
+            i += fillerBytes.Length;
 
             serial[i] = Bytes.ETX;
 
             Byte lrc = Utils.calculateLRC(serial);
-            Byte[] b = new Byte[serial.Length + 2];
-            serial.CopyTo(b, 1);
-            b[0] = Bytes.STX;
-            b[b.Length - 1] = lrc;
+            Byte[] frame = new Byte[serial.Length + 2];
+            serial.CopyTo(frame, 1);
+            frame[0] = Bytes.STX;
+            frame[frame.Length - 1] = lrc;
 
-            return b;
+            return frame;
         }
 
         override public String ToString()

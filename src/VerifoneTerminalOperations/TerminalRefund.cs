@@ -50,12 +50,12 @@ namespace SolneNix.VerifoneTerminalOperations
                 // Status update
                 if (resultCode == "2")
                 {
-                    VerifoneOperationResponses.TransactionPhase r = VerifoneOperationResponses.TransactionPhase.fromSerial(payload);
-                    Logger.info(r.ToString());
-                    response.transactionPhase = r;
+                    VerifoneOperationResponses.TransactionPhase transactionPhase = VerifoneOperationResponses.TransactionPhase.fromSerial(payload);
+                    Logger.info(transactionPhase.ToString());
+                    response.transactionPhase = transactionPhase;
 
-                    TransactionBackendStatusCodes phaseStatus = GetPhaseForPhaseCode(r.Phase).BackendStatus;
-                    TransactionBackendStatusCodes resultStatus = GetResultForResultCode(r.ResultCode).BackendStatus;
+                    TransactionBackendStatusCodes phaseStatus = GetPhaseForPhaseCode(transactionPhase.Phase).BackendStatus;
+                    TransactionBackendStatusCodes resultStatus = GetResultForResultCode(transactionPhase.ResultCode).BackendStatus;
 
                     if (phaseStatus != TransactionBackendStatusCodes.NoChange)
                     {
@@ -69,17 +69,17 @@ namespace SolneNix.VerifoneTerminalOperations
 
                     // If response is of error type it means the operation has failed
                     // and doesn't expect any further comms
-                    if (GetResultForResultCode(r.ResultCode).Type == ResultCodeTypes.Error)
+                    if (GetResultForResultCode(transactionPhase.ResultCode).Type == ResultCodeTypes.Error)
                     {
                         if (response.transactionState == default(TransactionBackendStatusCodes))
                         {
-                            response.transactionState = GetResultForResultCode(r.ResultCode).BackendStatus;
+                            response.transactionState = GetResultForResultCode(transactionPhase.ResultCode).BackendStatus;
                         }
                         response.state = Status.Aborted;
                         response.finished = true;
                     }
                     // If the response is abort type, request should be aborted
-                    else if (GetResultForResultCode(r.ResultCode).Type == ResultCodeTypes.Abort)
+                    else if (GetResultForResultCode(transactionPhase.ResultCode).Type == ResultCodeTypes.Abort)
                     {
                         response.sendAbort = true;
                     }
@@ -88,12 +88,12 @@ namespace SolneNix.VerifoneTerminalOperations
                 // Transaction completion (finished)
                 else if (resultCode == "4")
                 {
-                    VerifoneOperationResponses.TransactionCompletion r = VerifoneOperationResponses.TransactionCompletion.fromSerial(payload);
-                    Logger.info(r.ToString());
+                    VerifoneOperationResponses.TransactionCompletion transactionCompletion = VerifoneOperationResponses.TransactionCompletion.fromSerial(payload);
+                    Logger.info(transactionCompletion.ToString());
                     response.transactionState = TransactionBackendStatusCodes.RefundCompleted;
                     response.state = Status.Refunded;
                     response.finished = true;
-                    response.transactionCompletion = r;
+                    response.transactionCompletion = transactionCompletion;
                 }
                 response.updateBackend = true;
                 response.replyData = new byte[] { Bytes.ACK };
