@@ -48,7 +48,7 @@ namespace SolneNix
 
         public CardTerminalController()
         {
-            SolneNix.StatusMonitor.IStatusMonitor iSMnt = new SolneNix.StatusMonitor.DummyStatusMonitor();
+            IStatusMonitor statusMonitor = new DummyStatusMonitor();
            
             Logger.info("Brivavik card terminal controller v" + Globals.CONTROLLER_VERSION);
             readSettings();
@@ -95,7 +95,7 @@ namespace SolneNix
             }
             else if(config.TerminalApi == Config.TerminalAPIType.Verifone)
             {
-                term = new VerifoneTerminal(api, config, sysConfig, iSMnt);
+                term = new VerifoneTerminal(api, config, sysConfig, statusMonitor);
             }
 
             if (term == null)
@@ -559,7 +559,7 @@ namespace SolneNix
                                 {
                                     updateArgs.terminal_status = (int)Globals.TransactionBackendStatusCodes.RefundRequestReceived;
 
-                                    string transactionId = ((object)parsedJsonContent["transaction_id"]).ToString();
+                                    string transactionId = parsedJsonContent["transaction_id"].ToString();
                                     DateTime paymentTimestamp = DateTime.ParseExact((string)parsedJsonContent["payment_timestamp"], "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                                     currentTransactionDatabaseId = jobId;
@@ -634,14 +634,14 @@ namespace SolneNix
                     {
                         terminal = terminal.getId(),
                         printer_connected = false,
-                        terminal_connected = (bool)task.Result
+                        terminal_connected = task.Result
                     });
 
                 apiUpdateControllerStatus.dontLog = true;
 
                 if(Globals.IS_DESKTOP)
                 {
-                    MainClass.setMenuStatus((bool)task.Result ? MainClass.MenuStatus.Running : MainClass.MenuStatus.Error);
+                    MainClass.setMenuStatus(task.Result ? MainClass.MenuStatus.Running : MainClass.MenuStatus.Error);
                 }
 
                 apiRequestQueue.Enqueue(apiUpdateControllerStatus);

@@ -24,11 +24,8 @@ namespace SolneNix
         // find auth file
         public static UserAuth GetConfig()
         {
-            string configPath = null;
-            string configPathEnc = null;
-
-            configPath = UserAuth.GetConfigPath();
-            configPathEnc = UserAuth.GetConfigPathEncrypted();
+            string configPath = UserAuth.GetConfigPath();
+            string configPathEnc = UserAuth.GetConfigPathEncrypted();
 
             UserAuth userAuth = null;
             if (File.Exists(configPath))
@@ -42,13 +39,10 @@ namespace SolneNix
                 Logger.debug("User Auth path: " + configPathEnc);
                 try
                 {
-                    var key = Crypto.AuthKey;
-                    var iv = Crypto.AuthIV;
-                    var base64data = File.ReadAllBytes(configPathEnc);
                     string jsonString = Crypto.DecryptStringFromBytes_Aes(
-                        base64data,
-                        key, 
-                        iv);
+                        File.ReadAllBytes(configPathEnc),
+                        Crypto.AuthKey,
+                        Crypto.AuthIV);
                     userAuth = UserAuth.FromJsonString(jsonString);
                 }
                 catch (Exception)

@@ -82,9 +82,6 @@ namespace SolneNix.VerifoneOperationResponses
 
 
 
-            byte[] otherInfo = new byte[input.Length - currentPos];
-            System.Buffer.BlockCopy(input, currentPos, otherInfo, 0, input.Length - currentPos);
-
             int ers1 = -1;
             int ers2 = -1;
             for (int i = currentPos; i < input.Length; i++)
@@ -106,8 +103,7 @@ namespace SolneNix.VerifoneOperationResponses
             if (ers1 >= 0)
             {
                 TransactionCompletionObject.PayerReceipt = Utils.bytesFromRangeToString(input, currentPos, ers1 - currentPos);
-                Utils.bytesFromRange(input, currentPos, ers1 - currentPos);
-                currentPos = currentPos + ers1 - currentPos + 1;
+                currentPos = ers1 + 1;
             }
 
             if (TransactionCompletionObject.PrintPayeeReceipt > 0)
@@ -115,8 +111,7 @@ namespace SolneNix.VerifoneOperationResponses
                 if (ers2 >= 0)
                 {
                     TransactionCompletionObject.PayeeReceipt = Utils.bytesFromRangeToString(input, currentPos, ers2 - currentPos);
-                    Utils.bytesFromRange(input, currentPos, ers2 - currentPos);
-                    currentPos = currentPos + ers2 - currentPos + 1;
+                    currentPos = ers2 + 1;
                 }
                 else
                 {
